@@ -1,0 +1,7 @@
+namespace com.MelreLix.McpPlugin.Common.Model
+{
+    public class RequestCallTool
+    {
+        public string Name { get; set; }
+    }
+}

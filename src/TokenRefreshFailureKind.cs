@@ -1,0 +1,9 @@
+namespace com.MelreLix.McpPlugin
+{
+    public enum TokenRefreshFailureKind
+    {
+        None,
+        InvalidGrant,
+        ClientIdMismatch,
+    }
+}
