@@ -38,7 +38,7 @@ namespace com.MelreLix.McpPlugin
 
                 // Converts Stopwatch ticks to TimeSpan ticks (100 ns); at a frequency of
                 // 1,000,000, 500,000 elapsed ticks give 5,000,000 TimeSpan ticks, or 0.5 s.
-                return TimeSpan.FromTicks((long)(elapsedTicks * (10_000_000.0 / Stopwatch.Frequency)));
+                return TimeSpan.FromTicks((long)(elapsedTicks * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency)));
             }
         }
 
