@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -96,8 +97,7 @@ namespace com.MelreLix.McpPlugin
         /// id survives.
         /// </summary>
         void Remove(string requestId, Entry entry) =>
-            ((System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<string, Entry>>)_entries).Remove(
-                new System.Collections.Generic.KeyValuePair<string, Entry>(requestId, entry));
+            _entries.TryRemove(new KeyValuePair<string, Entry>(requestId, entry));
 
         sealed class Entry
         {
